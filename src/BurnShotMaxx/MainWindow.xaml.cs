@@ -58,15 +58,16 @@ namespace BurnShotMaxx
             // first character shows the same error.
             if (result ?? false)
             {
-                _firmwarePath = openFileDialog.FileName;
+                string fileName = openFileDialog.FileName;
                 try
                 {
-                    using (StreamReader reader = new StreamReader(_firmwarePath))
+                    using (StreamReader reader = new StreamReader(fileName))
                     {
                         int ch = reader.Read();
                         reader.Close();
                         if (ch == '@')
                         {
+                            _firmwarePath = fileName;
                             FirmwareValue.Text = Path.GetFileName(_firmwarePath);
                             updateUI();
                             return;
