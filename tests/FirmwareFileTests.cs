@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Text;
 using BurnShotMaxx;
@@ -11,8 +10,7 @@ namespace BurnShotMaxx.Tests
         [Fact]
         public void LoadFileFollowsTiTxtRules()
         {
-            string path = Path.GetTempFileName();
-            File.WriteAllText(path, "@44zz\n11 22\n@4400\n0a 1 BB cc\n@45AB\r\nDd\nQ\n@4600\nee\nq\n");
+            string path = FlashTests.WriteFirmware("@44zz\n11 22\n@4400\n0a 1 BB cc\n@45AB\r\nDd\nQ\n@4600\nee\nq\n");
 
             FirmwareFile firmware = new FirmwareFile(path);
 
@@ -25,8 +23,7 @@ namespace BurnShotMaxx.Tests
         [Fact]
         public void ChunkDataBlocksSplitsAtMaxSize()
         {
-            string path = Path.GetTempFileName();
-            File.WriteAllText(path, "@4400\n" + string.Join(" ", Enumerable.Repeat("3c", 500)) + "\nq\n");
+            string path = FlashTests.WriteFirmware("@4400\n" + string.Join(" ", Enumerable.Repeat("3c", 500)) + "\nq\n");
 
             var chunks = new FirmwareFile(path).ChunkDataBlocks(240);
 

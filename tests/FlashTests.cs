@@ -39,7 +39,7 @@ namespace BurnShotMaxx.Tests
 
     public class FlashTests
     {
-        static string WriteFirmware(string text)
+        internal static string WriteFirmware(string text)
         {
             string path = Path.GetTempFileName();
             File.WriteAllText(path, text);
