@@ -18,6 +18,7 @@ namespace BurnShotMaxx.Tests
             Assert.Equal(new byte[] { 0x0a, 0xbb, 0xcc }, (byte[])firmware.DataBlocks[0]["data"]);
             Assert.Equal(new byte[] { 0xdd }, (byte[])firmware.DataBlocks[1]["data"]);
             Assert.Empty(new FirmwareFile(path + ".missing").DataBlocks);
+            Assert.Equal(new byte[] { 0xee }, (byte[])new FirmwareFile(FlashTests.WriteFirmware("@4600\nee\n")).DataBlocks[0]["data"]);
         }
 
         [Fact]

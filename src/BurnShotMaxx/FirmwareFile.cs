@@ -117,7 +117,8 @@ namespace BurnShotMaxx
                         }
                     }
 
-                    line = reader.ReadLine();
+                    // The end of the file stores the pending block as a "q" line would.
+                    line = reader.ReadLine() ?? "q";
                 }
 
                 reader.Close();

@@ -116,6 +116,8 @@ namespace BurnShotMaxx
                         break;
                     }
                 }
+                en.Dispose();
+                searcher.Dispose();
 
                 this.Dispatcher.Invoke(new System.Action(() =>
                 {
@@ -133,21 +135,19 @@ namespace BurnShotMaxx
             query.EventClassName = "__InstanceOperationEvent";
             query.Condition = "TargetInstance ISA 'Win32_SerialPort' and TargetInstance.Description = 'Silicon Labs CP210x USB to UART Bridge'";
             query.WithinInterval = TimeSpan.FromSeconds(1);
-            using (var watcher = new ManagementEventWatcher(scope, query))
+            var watcher = new ManagementEventWatcher(scope, query);
+            watcher.EventArrived += watcher_EventArrived;
+            watcher.Start();
+            this.Closing += (object sender, CancelEventArgs e) =>
             {
-                watcher.EventArrived += watcher_EventArrived;
-                watcher.Start();
-                this.Closing += (object sender, CancelEventArgs e) =>
+                // Unsubscribing waits until the watcher reports it has stopped, so an event
+                // already in flight still finds its handler.
+                watcher.Stopped += (object sender2, StoppedEventArgs e2) => 
                 {
-                    // Unsubscribing waits until the watcher reports it has stopped, so an event
-                    // already in flight still finds its handler.
-                    watcher.Stopped += (object sender2, StoppedEventArgs e2) => 
-                    {
-                        watcher.EventArrived -= watcher_EventArrived;
-                    };
-                    watcher.Stop();
+                    watcher.EventArrived -= watcher_EventArrived;
                 };
-            }
+                watcher.Stop();
+            };
         }
 
         /// <summary>
