@@ -25,16 +25,13 @@ namespace BurnShotMaxx
         const long INFOC_START = 0x1880;
         const long INFOD_START = 0x1800;
 
-        /// <summary>
-        /// Also used as the frame header byte (0x80) in BSL_SendPacket and BSL_ReceivePacket, so
-        /// changing the segment size would change the header too.
-        /// </summary>
         const int INFO_BYTES = 128;
 
         #endregion
 
         #region BSL Protocol
 
+        const int BSL_HEADER = 0x80;
         // BSL Settings
         const int RX_DATA_BLOCK = 0x10;
         const int RX_PASSWORD = 0x11;
@@ -521,7 +518,7 @@ namespace BurnShotMaxx
                 List<Byte> byteList = new List<Byte>();
 
                 Byte b = (Byte)_serial.ReadByte();
-                if (b != INFO_BYTES)
+                if (b != BSL_HEADER)
                     throw new Exception("Bad Header");
 
                 BSLCrc crc = new BSLCrc(0xffff);
@@ -571,7 +568,7 @@ namespace BurnShotMaxx
             crc.inputArray(packet);
 
             Byte[] head = new Byte[3];
-            head[0] = INFO_BYTES;
+            head[0] = BSL_HEADER;
             head[1] = (Byte)((packet.Length >> 0) & 0xff);
             head[2] = (Byte)((packet.Length >> 8) & 0xff);
 
